@@ -104,6 +104,7 @@ namespace PlmWorkflow_Migration_LN
                         // The dialog drives the migration on this connection. The connection is
                         // closed only after ShowDialog returns.
                         Form1 f = new Form1(statusIDs, connection, ConnectionString);
+                        f.Log = log;
                         f.ShowDialog();
                     }
 
