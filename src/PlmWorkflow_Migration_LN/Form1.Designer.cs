@@ -52,6 +52,7 @@ namespace PlmWorkflow_Migration_LN
             // dtpFrom
             // 
             this.dtpFrom.Checked = false;
+            this.dtpFrom.Format = System.Windows.Forms.DateTimePickerFormat.Short;
             this.dtpFrom.Location = new System.Drawing.Point(150, 50);
             this.dtpFrom.Name = "dtpFrom";
             this.dtpFrom.ShowCheckBox = true;
@@ -67,6 +68,7 @@ namespace PlmWorkflow_Migration_LN
             // dtpTo
             // 
             this.dtpTo.Checked = false;
+            this.dtpTo.Format = System.Windows.Forms.DateTimePickerFormat.Short;
             this.dtpTo.Location = new System.Drawing.Point(150, 86);
             this.dtpTo.Name = "dtpTo";
             this.dtpTo.ShowCheckBox = true;
