@@ -77,7 +77,7 @@ INSERT INTO ROUTE_STEP VALUES
  (221, 'R2', 'BEGIN', 'Begin', 100, 300, 0),
  (222, 'R2', 'INIT', 'WkFl_InitEvent', 250, 300, 0),
  (223, 'R2', 'SYS1', 'System', 400, 300, 0),
- (224, 'R2', 'USER_B', 'User', 700, 300, 0),
+ (224, 'R2', 'USER_B', 'User', NULL, NULL, 0),
  (225, 'R2', 'END', 'End', 1000, 300, 0);
 INSERT INTO RT_SYS_STP VALUES (301, 'R2', 'SYS1', 'old_command');
 INSERT INTO RT_TOOL_STP VALUES
@@ -112,7 +112,7 @@ INSERT INTO RT_TOOL_PRM VALUES
 INSERT INTO RT_USR_STP VALUES (601, 'R1', 'USER_A', 'jdoe', 'eng'), (621, 'R2', 'USER_B', 'asmith', 'qa');
 
 -- EOs: EO1 on R1 with the reject template EOREJ1; EO2 and EO3 on R2, EO2's current step on the
--- hidden init event.
+-- hidden init event. USER_B has no layout.
 INSERT INTO EO VALUES
  (701, 'EO1', 'R1', 'ECO', 1, 0, NULL, 'USER_A', NULL, '2026-01-15 10:00:00'),
  (702, 'EO2', 'R2', 'ECO', 3, 0, NULL, NULL, NULL, '2026-03-15 10:00:00'),

@@ -34,10 +34,9 @@ namespace PlmWorkflowOperations
         {
             jsondata = string.Empty;
             this.type = type;
-            // Missing layout values are stored as 0.0, not as DOUBLE_NULL. writeSteps drops only
-            // steps whose LayoutX equals DOUBLE_NULL, so steps read here with no layout are still
-            // written, at position 0.
-            double doubleNull = 0.0;
+            // Missing layout values are stored as DOUBLE_NULL, so writeSteps leaves those steps
+            // out of the shapes.
+            double doubleNull = DOUBLE_NULL;
             // This branch runs only when RouteID is set and EOID is empty. The engineering-order
             // branch below also needs RouteID to be non-empty, even though its query filters on
             // EOID alone.

@@ -980,7 +980,7 @@ namespace PlmWorkflow_Migration_LN
                    
                     while (reader.Read())
                     {
-                        reader.GetValue(0).ToString();
+                        objPairValsInstrs.Add(reader.GetValue(0).ToString());
                     }
                     if (!reader.IsClosed)
                     {
@@ -1094,7 +1094,7 @@ namespace PlmWorkflow_Migration_LN
                     if (objPairVals.ContainsKey("STEP_ID"))
                     {
 
-                        // MIGStepNewData is keyed "ROUTE_ID;STEP_ID", and
+                        // MIGStepNewData is keyed "ROUTE_ID;STEP_ID", and MIGSystemCMDNewData
                         // "ROUTE_ID;STEP_ID;SYSTEM_CMD_TEXT" for commands. Every row with a
                         // STEP_ID must also have a ROUTE_ID column, or the indexer throws.
                         string keyvalue1 = objPairVals["ROUTE_ID"].ToString()+";"+ objPairVals["STEP_ID"].ToString();
@@ -1116,9 +1116,9 @@ namespace PlmWorkflow_Migration_LN
                     if (objPairVals.ContainsKey("SYSTEM_CMD_TEXT"))
                     {
                         string keyValue2 = objPairVals["ROUTE_ID"].ToString() + ";" + objPairVals["STEP_ID"].ToString() + ";" + objPairVals["SYSTEM_CMD_TEXT"]?.ToString();
-                        if (MIGStepNewData.ContainsKey(keyValue2))
+                        if (MIGSystemCMDNewData.ContainsKey(keyValue2))
                         {
-                            objPairVals["SYSTEM_CMD_TEXT"] = MIGStepNewData[keyValue2];
+                            objPairVals["SYSTEM_CMD_TEXT"] = MIGSystemCMDNewData[keyValue2];
                         }
                     }
 
@@ -1203,8 +1203,8 @@ namespace PlmWorkflow_Migration_LN
                     }
                     else if (tableName.Equals("MIG_EO_RT_CUR_STP"))
                     {
-                        // objPairValsInstrs is created empty above and never filled, so this
-                        // remapping never runs.
+                        // A current step on an instruction that was not migrated moves to the
+                        // next migrated instruction and its step.
                         if (objPairValsInstrs.Contains(objPairVals["INSTR_ID"].ToString()))
                         {
                             foreach (Tuple<string, string, string> nips in objPairValsNIPS)
@@ -1214,7 +1214,7 @@ namespace PlmWorkflow_Migration_LN
                                     if (objPairValsInstIDsteps.ContainsKey(nips.Item2))
                                     {
                                         objPairVals["INSTR_ID"] = nips.Item2;
-                                        objPairVals["STEP_ID"] = nips.Item3;
+                                        objPairVals["STEP_ID"] = objPairValsInstIDsteps[nips.Item2];
                                         break;
                                     }
                                 }

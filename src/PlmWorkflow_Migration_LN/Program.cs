@@ -199,7 +199,6 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
             string str = string.Empty;
             string JSON = string.Empty;
             CorrectDuplicateIDs correctDuplicateIDs = new CorrectDuplicateIDs();
-            PlmWorkflowOperations.PlmGetWorkFlowParams plmParams = new PlmWorkflowOperations.PlmGetWorkFlowParams();
 
             // The dialog may run this after the connection was closed, so it is reopened here
             // before any reader is used.
@@ -231,6 +230,8 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                     log.LogWrite(@"LOG START: EO_ID = " + str + " ; ROUTE_ID = " + eoid + " ");
                     log.LogWrite(@"LOG START: getWorkFlowData for EOID = " + str + " ; ROUTE_ID = " + eoid + " ");
                 }
+                // A fresh instance per EO, because each instance keeps its rows and appends its JSON.
+                PlmWorkflowOperations.PlmGetWorkFlowParams plmParams = new PlmWorkflowOperations.PlmGetWorkFlowParams();
                 plmParams.getWorkFlowData(eoid, str, out JSON, ConnectionString, routeid);
                 if (log != null)
                 {
@@ -287,7 +288,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 }
 
 
-                correctDuplicateIDs.PrepareEOData(log, connection, ConnectionString, eoid, steps, links, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, EORTStepNewData, EORTSystemStepNewData, newPrmVals, routeid);
+                correctDuplicateIDs.PrepareEOData(log, connection, ConnectionString, eoid, steps, links, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, EORTSystemStepNewData, EORTStepNewData, newPrmVals, routeid);
                 if (log != null)
                 {
                     log.LogWrite(@"LOG END: PrepareEOData ");
@@ -322,7 +323,6 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
             if (log != null)
                 log.LogWrite(@"LOG START: Looping through ROUTE_ID collection ");
 
-            PlmWorkflowOperations.PlmGetWorkFlowParams plmParams = new PlmWorkflowOperations.PlmGetWorkFlowParams();
             Boolean needToAddTo_ROUTE_TOOL_PARAM = false;
             foreach (var _route in RouteIDCollection)
             {
@@ -331,6 +331,8 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                     log.LogWrite(@"LOG START: ROUTE_ID = " + _route + " ");
                     log.LogWrite(@"LOG START: getWorkFlowData for ROUTE_ID = " + _route + "; ");
                 }
+                // A fresh instance per route, because each instance keeps its rows and appends its JSON.
+                PlmWorkflowOperations.PlmGetWorkFlowParams plmParams = new PlmWorkflowOperations.PlmGetWorkFlowParams();
                 plmParams.getWorkFlowData(_route.ToString(), str, out JSON, ConnectionString);
 
                 if (log != null)
@@ -384,7 +386,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                     log.LogWrite(@"LOG START: PrepareRouteData ");
                 }
 
-                crptDup.PrepareRouteData(log, connection, ConnectionString, _route.ToString(), steps, links, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, RTStepNewData, RTSystemStepNewData, newPrmVals);
+                crptDup.PrepareRouteData(log, connection, ConnectionString, _route.ToString(), steps, links, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, RTSystemStepNewData, RTStepNewData, newPrmVals);
 
                 if (log != null)
                 {
@@ -474,14 +476,17 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
             queryString = @"SELECT ROUTE_ID, EO_TYPE, EO_ID, EXCEPTION_EO, STRING5 FROM EO WHERE EO_ID <> 'REJECT'";
 
             // With both dates set, rows are kept when UPDATED_ON is between them, bounds
-            // inclusive. With only one date set, rows are kept when UPDATED_ON is strictly before
-            // that date. With neither set, no date filter applies.
+            // inclusive. With only datetime1 (from) set, rows are kept when UPDATED_ON is strictly
+            // after it; with only datetime2 (to) set, strictly before it. With neither set, no date
+            // filter applies. With b_inputStatus set, only EOs of STATUS iStatus are kept.
             if (b_datetime1 && b_datetime2 != false)
                 queryString = queryString + " AND UPDATED_ON BETWEEN @datetime1 AND @datetime2 ";
             else if (b_datetime1)
-                queryString = queryString + " AND UPDATED_ON < @datetime1 ";
+                queryString = queryString + " AND UPDATED_ON > @datetime1 ";
             else if (b_datetime2)
                 queryString = queryString + " AND UPDATED_ON < @datetime2 ";
+            if (b_inputStatus)
+                queryString = queryString + " AND STATUS = @status ";
 
             command = new SqlCommand(queryString, connection);
             // Parameters are added only for the flags that are set, matching the placeholders
@@ -490,6 +495,8 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 command.Parameters.AddWithValue("@datetime1", datetime1);
             if (b_datetime2)
                 command.Parameters.AddWithValue("@datetime2", datetime2);
+            if (b_inputStatus)
+                command.Parameters.AddWithValue("@status", iStatus);
             idrr = command.ExecuteReader();
 
             while (idrr.Read())
