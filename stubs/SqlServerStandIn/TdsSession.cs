@@ -38,8 +38,11 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (IOException) { }
-            catch (SocketException) { }
+            catch (Exception e) when (!(e is IOException || e is SocketException))
+            {
+                Console.Error.WriteLine("Connection dropped: " + e.Message);
+            }
+            catch (Exception) { }
             finally { client.Close(); }
         }
 
