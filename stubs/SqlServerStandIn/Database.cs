@@ -125,7 +125,6 @@ namespace SqlServerStandIn
             // SQL Server compares a quoted number with a number as a number; SQLite would not.
             sql = Regex.Replace(sql, @"'(\d+)'(\s+as\b)", "$1$2", RegexOptions.IgnoreCase);
             sql = ForXmlPathToGroupConcat(sql);
-            sql = Regex.Replace(sql, @"(,|\bSELECT)(\s*)(\w+)\s*=\s*(STUFF\s*\()", m => m.Groups[1].Value + m.Groups[2].Value + "\u0001" + m.Groups[3].Value + "\u0002" + m.Groups[4].Value, RegexOptions.IgnoreCase);
             sql = MoveStuffAliases(sql);
             sql = CrossApplySplitToJsonEach(sql);
             return sql;
@@ -199,16 +198,15 @@ namespace SqlServerStandIn
             throw new InvalidOperationException(keyword + " not found");
         }
 
-        /// <summary>NAME = STUFF(…), marked by ToSqlite, becomes STUFF(…) AS NAME.</summary>
+        /// <summary>NAME = STUFF(…) in a select list becomes STUFF(…) AS NAME.</summary>
         private static string MoveStuffAliases(string sql)
         {
-            int mark;
-            while ((mark = sql.IndexOf('\u0001')) >= 0)
+            var alias = new Regex(@"(?<=(,|\bSELECT)\s*)(\w+)\s*=\s*(?=STUFF\s*\()", RegexOptions.IgnoreCase);
+            Match m;
+            while ((m = alias.Match(sql)).Success)
             {
-                int end = sql.IndexOf('\u0002', mark);
-                string alias = sql.Substring(mark + 1, end - mark - 1);
-                int close = Closing(sql, sql.IndexOf('(', end));
-                sql = sql.Substring(0, mark) + sql.Substring(end + 1, close - end) + " AS " + alias + sql.Substring(close + 1);
+                int close = Closing(sql, sql.IndexOf('(', m.Index + m.Length));
+                sql = sql.Substring(0, m.Index) + sql.Substring(m.Index + m.Length, close + 1 - m.Index - m.Length) + " AS " + m.Groups[2].Value + sql.Substring(close + 1);
             }
             return sql;
         }
