@@ -138,8 +138,8 @@ INSERT INTO EO_LOG VALUES
  ('EO1', 'R1', 'USER_A', 'MSG_APPROVE', 'jdoe', NULL, NULL, NULL, NULL, '2026-01-15', '10:00:00', '2026-01-15 10:00:00.200'),
  ('EO1', 'R1', 'USER_A', 'MSG_APPROVE', 'jdoe', NULL, NULL, NULL, NULL, '2026-01-15', '10:00:00', '2026-01-15 10:00:00.400');
 
--- One correction for each correction table, matching a sample row.
-INSERT INTO MIG_CORRECT_ROUTE_STEP VALUES ('R2', 'USER_B', 'USER_B1');
+-- Corrections matching sample rows; of the corrected steps, USER_B has no layout and CHKOUT has one.
+INSERT INTO MIG_CORRECT_ROUTE_STEP VALUES ('R2', 'USER_B', 'USER_B1'), ('R1', 'CHKOUT', 'CHKOUT1');
 INSERT INTO MIG_CORRECT_RT_SYS_CMD VALUES ('R2', 'SYS1', 'old_command', 'new_command');
-INSERT INTO MIG_CORRECT_EO_ROUTE_STEP VALUES ('R2', 'USER_B', 'USER_B2');
+INSERT INTO MIG_CORRECT_EO_ROUTE_STEP VALUES ('R2', 'USER_B', 'USER_B2'), ('R1', 'CHKOUT', 'CHKOUT2');
 INSERT INTO MIG_CORRECT_EO_RT_SYS_CMD VALUES ('R2', 'SYS1', 'old_command', 'eo_command');

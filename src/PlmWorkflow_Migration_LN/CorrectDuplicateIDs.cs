@@ -696,7 +696,7 @@ namespace PlmWorkflow_Migration_LN
                                                         // STEPID multiple time repeting in this table
                                                         if (tableName.Equals("MIG_ROUTE_STEP") || tableName.Equals("MIG_EO_ROUTE_STEP"))
                                                     {
-                                                        ToCalculateToolStepIds.Add(new Tuple<string, string>(stepId, newStepID + stepIdCounter.ToString()));
+                                                        ToCalculateToolStepIds.Add(new Tuple<string, string>(stepId, duplicateStepIds[stepId].ToString()));
                                                         }
                                                 }
                                                 if (log != null)
@@ -910,6 +910,7 @@ namespace PlmWorkflow_Migration_LN
                             {
                                 if (Convert.ToBoolean(duplicateStepIds.TryGetValue(stepIdstr.ToString(), out newStepIdstr)))
                                 {
+                                    KeepShape(ShapesArray, stepIdstr.ToString(), newStepIdstr.ToString());
                                     objPairValues[j]["STEP_ID"] = newStepIdstr;
                                 }
                             } 
@@ -927,6 +928,7 @@ namespace PlmWorkflow_Migration_LN
                                         objPairValues[j]["STEP_ID"] = ToCalculateToolStepIds[i].Item2;
                                     }
                                 }
+                                KeepShape(ShapesArray, stepIdstr.ToString(), objPairValues[j]["STEP_ID"].ToString());
                             }
                         }
                     }
@@ -1100,6 +1102,7 @@ namespace PlmWorkflow_Migration_LN
                         string keyvalue1 = objPairVals["ROUTE_ID"].ToString()+";"+ objPairVals["STEP_ID"].ToString();
                         if (MIGStepNewData.ContainsKey(keyvalue1))
                         {
+                            KeepShape(ShapesArray, objPairVals["STEP_ID"].ToString(), MIGStepNewData[keyvalue1]);
                             objPairVals["STEP_ID"] = MIGStepNewData[keyvalue1];
                         }
                     }
@@ -1266,6 +1269,17 @@ namespace PlmWorkflow_Migration_LN
                 }
             }
          
+        }
+
+        // A renamed or corrected step keeps the shape of the ID it replaces, so that its step rows
+        // are still written under the new ID. A step the flowchart leaves out stays out, and a new
+        // ID that already has a shape of its own keeps it.
+        private static void KeepShape(Dictionary<string, int[]> ShapesArray, string stepId, string newStepId)
+        {
+            if (ShapesArray.ContainsKey(stepId) && !ShapesArray.ContainsKey(newStepId))
+            {
+                ShapesArray.Add(newStepId, ShapesArray[stepId]);
+            }
         }
 
         // this functions is used to inserting the filterred route and step tool and NINTRA_TOOL, RT_TOOL_PRM data into MIGStepNewData tables( MIG_ROUTE_CHECKIN_PRM ,MIG_ROUTE_CHECKOUT_PRM, MIG_ROUTE_MODIFICATION_PRM, 

@@ -43,8 +43,10 @@ namespace PlmWorkflow.Tests
                 Program.ExecuteWFData(null, connection, connection.ConnectionString);
 
             Assert.Equal(new[] { "R1", "R2" }, Rows("SELECT ROUTE_ID FROM MIG_ROUTE"));
-            Assert.Equal(new[] { "R1|BEGIN|10|50", "R1|CHKIN|100|10", "R1|USER_A|70|50", "R2|BEGIN|10|30", "R2|SYS1|40|30" },
-                Rows("SELECT ROUTE_ID, STEP_ID, LAYOUT_X, LAYOUT_Y FROM MIG_ROUTE_STEP WHERE STEP_ID IN ('BEGIN', 'USER_A', 'CHKIN', 'SYS1')"));
+            Assert.Equal(new[] { "R1|BEGIN|10|50", "R1|CHKIN|100|10", "R1|CHKOUT1|130|10", "R1|USER_A|70|50", "R1|WAIT|130|70", "R1|ZZZ000000001|100|30", "R2|BEGIN|10|30", "R2|SYS1|40|30" },
+                Rows("SELECT ROUTE_ID, STEP_ID, LAYOUT_X, LAYOUT_Y FROM MIG_ROUTE_STEP WHERE STEP_ID IN ('BEGIN', 'USER_A', 'CHKIN', 'SYS1', 'CHKOUT', 'CHKOUT1', 'WAIT', 'wait', 'ZZZ000000001')"));
+            Assert.Equal(new[] { "R1|CHKOUT1|WkFl_CheckOut", "R1|WAIT|WkFl_WaitUntil", "R1|ZZZ000000001|WkFl_WaitUntil" },
+                Rows("SELECT ROUTE_ID, STEP_ID, TOOL_KEY FROM MIG_RT_TOOL_STP WHERE TOOL_KEY IN ('WkFl_CheckOut', 'WkFl_WaitUntil')"));
             Assert.Equal(new[] { "R1|WAIT", "R1|ZZZ000000001" }, Rows("SELECT ROUTE_ID, STEP_ID FROM MIG_ROUTE_LINE WHERE STEP_ID LIKE 'ZZZ%' OR STEP_ID IN ('WAIT', 'wait')"));
             Assert.Equal(new[] { "i3|USER_B1" }, Rows("SELECT INSTR_ID, STEP_ID FROM MIG_ROUTE_LINE WHERE ROUTE_ID = 'R2' AND STEP_ID LIKE 'USER_B%'"));
             Assert.Equal(new[] { "R2|SYS1|new_command" }, Rows("SELECT ROUTE_ID, STEP_ID, SYSTEM_CMD_TEXT FROM MIG_RT_SYS_STP"));
@@ -81,11 +83,15 @@ namespace PlmWorkflow.Tests
 
             Assert.Equal(new[] { "EO1|1|EOREJ1", "EO2|0|", "EO3|0|" }, Rows("SELECT EO_ID, EXCEPTION, STRING5 FROM MIG_EO"));
             Assert.Equal(new[] { "901|USER_A" }, Rows("SELECT * FROM MIG_EO_REJECT_STEP"));
+            Assert.Equal(new[] { "EO1|CHKOUT2|130|10", "EO1|WAIT|130|70", "EO1|ZZZ000000001|100|30" },
+                Rows("SELECT EO_ID, STEP_ID, LAYOUT_X, LAYOUT_Y FROM MIG_EO_ROUTE_STEP WHERE STEP_ID IN ('CHKOUT', 'CHKOUT2', 'WAIT', 'wait', 'ZZZ000000001')"));
+            Assert.Equal(new[] { "EO1|CHKOUT2|WkFl_CheckOut", "EO1|WAIT|WkFl_WaitUntil", "EO1|ZZZ000000001|WkFl_WaitUntil" },
+                Rows("SELECT EO_ID, STEP_ID, TOOL_KEY FROM MIG_EO_RT_TOOL_STP WHERE TOOL_KEY IN ('WkFl_CheckOut', 'WkFl_WaitUntil')"));
             Assert.Equal(new[] { "EO1|i4|USER_A", "EO2|i2|SYS1", "EO3|i3|USER_B2" }, Rows("SELECT EO_ID, INSTR_ID, STEP_ID FROM MIG_EO_RT_CUR_STP"));
             Assert.Equal(new[] { "EO2|SYS1|eo_command", "EO3|SYS1|eo_command" }, Rows("SELECT EO_ID, STEP_ID, SYSTEM_CMD_TEXT FROM MIG_EO_RT_SYST_STP"));
             Assert.Equal(new[] { "EO1|USER_A|MSG_APPROVE|2026-01-15 10:00:00" }, Rows("SELECT EO_ID, STEP_ID, MESSAGE_ID, UPDATED_ON FROM MIG_EO_LOG"));
             Assert.Equal(new[] { "EO1|R1|CHKIN|VAULT1" }, Rows("SELECT * FROM MIG_EO_CHECKIN_PRM"));
-            Assert.Equal(new[] { "EO1|R1|CHKOUT|1" }, Rows("SELECT * FROM MIG_EO_CHECKOUT_PRM"));
+            Assert.Equal(new[] { "EO1|R1|CHKOUT2|1" }, Rows("SELECT * FROM MIG_EO_CHECKOUT_PRM"));
             Assert.Equal(new[] { "EO1|R1|TOP1|MO-11", "EO1|R1|TOPB|MO-77" }, Rows("SELECT * FROM MIG_EO_MODIFICATION_PRM"));
             Assert.Equal(new[] { "EO1|R1|DIST|Hello;World;Bye" }, Rows("SELECT EO_ID, ROUTE_ID, STEP_ID, MESS FROM MIG_EO_DISTRIBUTION_PRM"));
             Assert.Equal(new[] { "EO1|EXTR|P100", "EO1|TOPB|S_200_S_A~P200,300~P300" }, Rows("SELECT EO_ID, STEP_ID, COMP FROM MIG_EO_SENDTOPROD_PRM"));
