@@ -34,7 +34,9 @@ INSERT INTO NINTRA_TOOL VALUES ('WkFl_CheckIn', 1), ('WkFl_CheckOut', 1), ('WkFl
 
 -- R1: Begin, a hidden init event, a fork with a fork inside it, tool and user steps, a join fed by
 -- a join, and End. The WkFl_WaitUntil steps 'WAIT' and 'wait' differ only in letter case.
-INSERT INTO ROUTE VALUES (1, 'R1', 'ECO', 'Release route'), (2, 'R2', 'ECO', 'Simple route'), (3, 'REJECT', 'ECO', 'Reject template');
+-- R3: a chain whose instructions 'a1'/'A1', 'b1'/'B1' and 'iend'/the reserved 'iEND' differ only in
+-- letter case.
+INSERT INTO ROUTE VALUES (1, 'R1', 'ECO', 'Release route'), (2, 'R2', 'ECO', 'Simple route'), (4, 'R3', 'ECO', 'Chain route'), (3, 'REJECT', 'ECO', 'Reject template');
 INSERT INTO ROUTE_LINE VALUES
  (101, 'R1', 'iBEGIN', 'iBEGIN', 'i1', 'BEGIN', 0, 'T1', NULL),
  (102, 'R1', 'i1', 'iBEGIN', 'i2', 'INIT', 0, 'T1', NULL),
@@ -56,7 +58,14 @@ INSERT INTO ROUTE_LINE VALUES
  (122, 'R2', 'i1', 'iBEGIN', 'i2', 'INIT', 0, 'T1', NULL),
  (123, 'R2', 'i2', 'i1', 'i3', 'SYS1', 0, 'T1', NULL),
  (124, 'R2', 'i3', 'i2', 'i4', 'USER_B', 0, 'T1', NULL),
- (125, 'R2', 'i4', 'i3', 'i4', 'END', 0, 'T1', NULL);
+ (125, 'R2', 'i4', 'i3', 'i4', 'END', 0, 'T1', NULL),
+ (131, 'R3', 'iBEGIN', 'iBEGIN', 'a1', 'B3', 0, 'T1', NULL),
+ (132, 'R3', 'a1', 'iBEGIN', 'A1', 'S1', 0, 'T1', NULL),
+ (133, 'R3', 'A1', 'a1', 'b1', 'S2', 0, 'T1', NULL),
+ (134, 'R3', 'b1', 'A1', 'B1', 'S3', 0, 'T1', NULL),
+ (135, 'R3', 'B1', 'b1', 'iend', 'S4', 0, 'T1', NULL),
+ (136, 'R3', 'iend', 'B1', 'iEND', 'S5', 0, 'T1', NULL),
+ (137, 'R3', 'iEND', 'iend', 'iEND', 'E3', 0, 'T1', NULL);
 INSERT INTO ROUTE_STEP VALUES
  (201, 'R1', 'BEGIN', 'Begin', 100, 500, 0),
  (202, 'R1', 'INIT', 'WkFl_InitEvent', 250, 500, 0),
@@ -78,7 +87,14 @@ INSERT INTO ROUTE_STEP VALUES
  (222, 'R2', 'INIT', 'WkFl_InitEvent', 250, 300, 0),
  (223, 'R2', 'SYS1', 'System', 400, 300, 0),
  (224, 'R2', 'USER_B', 'User', NULL, NULL, 0),
- (225, 'R2', 'END', 'End', 1000, 300, 0);
+ (225, 'R2', 'END', 'End', 1000, 300, 0),
+ (231, 'R3', 'B3', 'Begin', 100, 900, 0),
+ (232, 'R3', 'S1', 'User', 400, 900, 0),
+ (233, 'R3', 'S2', 'User', 700, 900, 0),
+ (234, 'R3', 'S3', 'User', 1000, 900, 0),
+ (235, 'R3', 'S4', 'User', 1300, 900, 0),
+ (236, 'R3', 'S5', 'User', 1600, 900, 0),
+ (237, 'R3', 'E3', 'End', 1900, 900, 0);
 INSERT INTO RT_SYS_STP VALUES (301, 'R2', 'SYS1', 'old_command');
 INSERT INTO RT_TOOL_STP VALUES
  (401, 'R1', 'INIT', 'WkFl_InitEvent'), (402, 'R1', 'wait', 'WkFl_WaitUntil'), (403, 'R1', 'WAIT', 'WkFl_WaitUntil'),

@@ -734,7 +734,9 @@ namespace PlmWorkflow_Migration_LN
                                     // modified the source and target INSTR_ID values for all the routeline in this route, using the above stored info
                                     if (duplicateValues.TryGetValue(instrId.ToUpper(), out duplicateInstrId))
                                     {
-                                        if (!instrId.Equals("_x_END") || !instrId.Equals("iBEGIN") || !instrId.Equals("iEND"))
+                                        // The first spelling seen keeps its ID, and so do the reserved begin
+                                        // and end IDs.
+                                        if (!string.Equals(instrId, duplicateInstrId.ToString()) && !instrId.Equals("_x_END") && !instrId.Equals("iBEGIN") && !instrId.Equals("iEND"))
                                         {
                                             instrId = propPair.Value.ToString();
                                             // Example: with the counter at 10 this gives
@@ -767,15 +769,16 @@ namespace PlmWorkflow_Migration_LN
                                                     duplicateValues.Add(zzid, newInstrID+ replicatednumber);
                                                 }
                                             }
-                                            // this dictionary (duplicateInstrIDCounter) is a running counter count for number of duplicate 
-                                            // occured perticular(instrId.ToUpper())
+                                            // this dictionary (duplicateInstrIDCounter) holds, per instrId.ToUpper(), the number of its
+                                            // latest renamed spelling. The number counts every spelling renamed by this instance, so
+                                            // each one gets an ID of its own.
                                             int instrIDCounter;
                                             if (duplicateInstrIDCounter.TryGetValue(instrId.ToUpper(), out instrIDCounter))
                                             {
                                                 if (!string.IsNullOrEmpty(zzid))
                                                 {
                                                     duplicateInstrIDCounter.Remove(instrId.ToUpper());
-                                                    duplicateInstrIDCounter.Add(instrId.ToUpper(), instrIDCounter++);
+                                                    duplicateInstrIDCounter.Add(instrId.ToUpper(), instrIDCounter = duplicateInstrIds.Count + 1);
                                                     string duplicateInstrID = String.Empty;
 
                                                     duplicateInstrID = newInstrID + instrIDCounter;
@@ -808,7 +811,7 @@ namespace PlmWorkflow_Migration_LN
                                             }
                                             else if (!string.IsNullOrEmpty(zzid))
                                             {
-                                                duplicateInstrIDCounter.Add(instrId.ToUpper(), instrIDCounter++);
+                                                duplicateInstrIDCounter.Add(instrId.ToUpper(), instrIDCounter = duplicateInstrIds.Count + 1);
 
                                                 string duplicateInstrID = String.Empty;
                                                 duplicateInstrID = newInstrID + instrIDCounter;
@@ -839,10 +842,10 @@ namespace PlmWorkflow_Migration_LN
                                                 log.LogWrite("LOG : corrected Case Sensitive INSTR_ID = " + instrId + " ; NEW_INSTR_ID = " + newInstrID + " ;");
                                             }
                                         }
-                                        else if (!string.IsNullOrEmpty(zzid) && !duplicateValues.ContainsKey(propPair.Value.ToString().ToUpper()))
-                                        {
-                                            duplicateValues.Add(propPair.Value.ToString().ToUpper(), propPair.Value);
-                                        }
+                                    }
+                                    else if (!string.IsNullOrEmpty(zzid) && !duplicateValues.ContainsKey(propPair.Value.ToString().ToUpper()))
+                                    {
+                                        duplicateValues.Add(propPair.Value.ToString().ToUpper(), propPair.Value);
                                     }
                                     if (log != null)
                                     {
@@ -1300,7 +1303,7 @@ namespace PlmWorkflow_Migration_LN
                 // parameter indexes listed in NINTRA_TOOL are taken.
                 cmdText = "insert into MIG_ROUTE_CHECKIN_PRM " +
                     " select TP.ROUTE_ID, TP.STEP_ID, TP.PRM_VALUE " +
-                    " from RT_TOOL_PRM TP" +
+                    " from MIG_RT_TOOL_PRM TP" +
                     " LEFT JOIN NINTRA_TOOL NT ON TP.TOOL_KEY = NT.TOOL_KEY" +
                     " AND TP.PRM_IDX = NT.PRM_IDX " +
                     " WHERE NT.TOOL_KEY = 'WkFl_CheckIn' AND TP.PRM_IDX = '1' ";
@@ -1327,7 +1330,7 @@ namespace PlmWorkflow_Migration_LN
                     " TP.ROUTE_ID, " +
                     " TP.STEP_ID, " +
                     " CASE WHEN TP.PRM_VALUE = 'Major' THEN 1 ELSE 0 END AS CHOT" +
-                    " from	RT_TOOL_PRM TP" +
+                    " from	MIG_RT_TOOL_PRM TP" +
                     " LEFT JOIN NINTRA_TOOL NT" +
                     " ON TP.TOOL_KEY = NT.TOOL_KEY " +
                     " AND TP.PRM_IDX = NT.PRM_IDX" +
@@ -1403,7 +1406,7 @@ namespace PlmWorkflow_Migration_LN
                    " ELSE '' END) " +
                    " as MESS, " +
                    "MAX(RT.ZZ_ID) " +
-                   " FROM RT_TOOL_PRM RT " +
+                   " FROM MIG_RT_TOOL_PRM RT " +
                    " INNER JOIN " +
                    " ( " +
                    "	SELECT	ROUTE_ID, TOOL_KEY, STEP_ID, '5' as PRM_IDX, " +
@@ -1415,14 +1418,14 @@ namespace PlmWorkflow_Migration_LN
                    " (SELECT  " +
                    " (CASE WHEN ISNULL(ITBL.PRM_VALUE,'') <> '' THEN ';'	ELSE '|' END) " +
                    " + ITBL.PRM_VALUE  " +
-                   "   FROM RT_TOOL_PRM ITBL " +
+                   "   FROM MIG_RT_TOOL_PRM ITBL " +
                    "   WHERE	ITBL.ROUTE_ID = OTBL.ROUTE_ID   " +
                    " AND  ITBL.STEP_ID = OTBL.STEP_ID " +
                    " AND  ITBL.TOOL_KEY = OTBL.TOOL_KEY   " +
                    " AND  TOOL_KEY = 'WkFl_Distribute'	" +
                    " AND PRM_IDX IN (5,6,7,8,9)" +
                    "   FOR XML PATH ('')), 1, 1, '')  " +
-                   " FROM RT_TOOL_PRM OTBL  " +
+                   " FROM MIG_RT_TOOL_PRM OTBL  " +
                    " WHERE OTBL.TOOL_KEY = 'WkFl_Distribute' ) AS TBL) AS RT_MSG " +
                    "	ON	RT.ROUTE_ID = RT_MSG.ROUTE_ID " +
                    " AND RT.STEP_ID = RT_MSG.STEP_ID AND RT.TOOL_KEY = RT_MSG.TOOL_KEY " +

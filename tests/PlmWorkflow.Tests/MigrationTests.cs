@@ -42,7 +42,7 @@ namespace PlmWorkflow.Tests
             using (var connection = StandInFixture.Open())
                 Program.ExecuteWFData(null, connection, connection.ConnectionString);
 
-            Assert.Equal(new[] { "R1", "R2" }, Rows("SELECT ROUTE_ID FROM MIG_ROUTE"));
+            Assert.Equal(new[] { "R1", "R2", "R3" }, Rows("SELECT ROUTE_ID FROM MIG_ROUTE"));
             Assert.Equal(new[] { "R1|BEGIN|10|50", "R1|CHKIN|100|10", "R1|CHKOUT1|130|10", "R1|USER_A|70|50", "R1|WAIT|130|70", "R1|ZZZ000000001|100|30", "R2|BEGIN|10|30", "R2|SYS1|40|30" },
                 Rows("SELECT ROUTE_ID, STEP_ID, LAYOUT_X, LAYOUT_Y FROM MIG_ROUTE_STEP WHERE STEP_ID IN ('BEGIN', 'USER_A', 'CHKIN', 'SYS1', 'CHKOUT', 'CHKOUT1', 'WAIT', 'wait', 'ZZZ000000001')"));
             Assert.Equal(new[] { "R1|CHKOUT1|WkFl_CheckOut", "R1|WAIT|WkFl_WaitUntil", "R1|ZZZ000000001|WkFl_WaitUntil" },
@@ -53,9 +53,12 @@ namespace PlmWorkflow.Tests
             Assert.Empty(Rows("SELECT INSTR_ID FROM MIG_ROUTE_LINE WHERE STEP_ID IN ('INIT', 'FORK2', 'JOIN1')"));
             Assert.Equal(new[] { "i2|i10", "i2|i4", "i2|i5", "i2|i6" }, Rows("SELECT INSTR_ID, NEXT_INSTR_ID FROM MIG_ROUTE_LINE WHERE ROUTE_ID = 'R1' AND INSTR_ID = 'i2'"));
             Assert.Equal(new[] { "i13|i15", "i13|i7", "i13|i9" }, Rows("SELECT INSTR_ID, PREV_INSTR_ID FROM MIG_ROUTE_LINE WHERE ROUTE_ID = 'R1' AND INSTR_ID = 'i13'"));
+            // The second spelling of each instruction gets its own new ID, in every reference to it; the reserved iEND keeps its ID.
+            Assert.Equal(new[] { "ZZ0001|a1|b1|S2", "ZZ0002|b1|iend|S4", "a1|iBEGIN|ZZ0001|S1", "b1|ZZ0001|ZZ0002|S3", "iBEGIN|iBEGIN|a1|B3", "iEND|iend|iEND|E3", "iend|ZZ0002|iEND|S5" },
+                Rows("SELECT INSTR_ID, PREV_INSTR_ID, NEXT_INSTR_ID, STEP_ID FROM MIG_ROUTE_LINE WHERE ROUTE_ID = 'R3'"));
 
             Assert.Equal(new[] { "R1|CHKIN|VAULT1" }, Rows("SELECT * FROM MIG_ROUTE_CHECKIN_PRM"));
-            Assert.Equal(new[] { "R1|CHKOUT|1" }, Rows("SELECT * FROM MIG_ROUTE_CHECKOUT_PRM"));
+            Assert.Equal(new[] { "R1|CHKOUT1|1" }, Rows("SELECT * FROM MIG_ROUTE_CHECKOUT_PRM"));
             Assert.Equal(new[] { "R1|TOP1|MO-11", "R1|TOPB|MO-77" }, Rows("SELECT * FROM MIG_ROUTE_MODIFICATION_PRM"));
             Assert.Equal(new[] { "R1|DIST|jdoe|eng|eng@example.com|Released|Hello;World;Bye|519" }, Rows("SELECT * FROM MIG_ROUTE_DISTRIBUTION_PRM"));
             Assert.Equal(new[] { "R1|EXTR|100~P100|L2|1|WH2", "R1|TOPB|S_200_S_A~P200,300~P300|L1|0| " },
