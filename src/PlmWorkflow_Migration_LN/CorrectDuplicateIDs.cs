@@ -33,7 +33,7 @@ namespace PlmWorkflow_Migration_LN
         /// <summary>
         /// This is keyed by source table name. Each value is a List of row dictionaries (column
         /// name to value). It is shared between PrepareRouteData and PrepareEOData and cleared at
-        /// the end of each call.
+        /// the end of each call, also of one that fails.
         /// </summary>
         private Dictionary<string, object> dictionaryIDONameRoutIDRecords;
         // for converting the routes we should first fetch all the column names of ROUTE tables
@@ -43,6 +43,7 @@ namespace PlmWorkflow_Migration_LN
         public void PrepareRouteData(LogWriter log, SqlConnection connection, string connetionString, string routeID, Dictionary<int, string[]> LinksArray,Dictionary<string, int[]> ShapesArray, Dictionary<string, string> rejectEOIDCollection, ref Dictionary<string, List<string>> columnNamesCollection, Dictionary<string, string> MIGTableNameList, Dictionary<string, string> RTSystemStepNewData, Dictionary<string, string> RTStepNewData, Dictionary<string, string> newPrmVals)
         {
             #region
+            SqlConnection openedConnection = null;
             try
              {
                 #region
@@ -54,8 +55,8 @@ namespace PlmWorkflow_Migration_LN
                 // The query returns one row per column, so each table name repeats. The loop below
                 // keeps only the first occurrence of each name.
                 string cmdText = "select sys.tables.name,sys.columns.name from sys.tables JOIN sys.columns on sys.columns.object_id = sys.tables.object_id where sys.tables.name like 'ROUTE%' or sys.tables.name like 'RT%'";
-                // A closed connection is replaced by a new one for this call only. The caller's
-                // own connection object is not reopened.
+                // A closed connection is replaced by a new one for this call only, and closed when
+                // the call ends. The caller's own connection object is not reopened.
                 if (connection.State == ConnectionState.Closed)
                 {
                     if (log != null)
@@ -66,7 +67,7 @@ namespace PlmWorkflow_Migration_LN
                     if (dataAccess != null) {
                         connetionString = dataAccess.PLMConnString();
                         
-                        connection = new SqlConnection(connetionString);
+                        connection = openedConnection = new SqlConnection(connetionString);
                         connection.Open();
                     }
                     if (log != null)
@@ -229,6 +230,12 @@ namespace PlmWorkflow_Migration_LN
                 {
                     log.LogWrite("Exception caught : " + e.Message);
                 }
+                // The rows read for a route that failed are not handed on with the next route.
+                dictionaryIDONameRoutIDRecords?.Clear();
+            }
+            finally
+            {
+                openedConnection?.Dispose();
             }
             #endregion
         }
@@ -245,6 +252,7 @@ namespace PlmWorkflow_Migration_LN
             DataTable workFlowTemplateTable = new DataTable("WorkFlowTemplateDataDummy");
             // headers of Route tables datasource
             workFlowTemplateTable.Columns.Add("EOID");
+            SqlConnection openedConnection = null;
             try
             {
                 #region
@@ -259,12 +267,13 @@ namespace PlmWorkflow_Migration_LN
                     {
                         log.LogWrite("LOG START: Connection Opening");
                     }
+                    // As in PrepareRouteData, this connection is closed when the call ends.
                     DataAccess dataAccess = new DataAccess();
                     if (dataAccess != null)
                     {
                         connetionString = dataAccess.PLMConnString();
                         
-                        connection = new SqlConnection(connetionString);
+                        connection = openedConnection = new SqlConnection(connetionString);
                         connection.Open();
                     }
                     if (log != null)
@@ -467,6 +476,12 @@ namespace PlmWorkflow_Migration_LN
                     log.LogWrite(e.Message);
                 }
                 Program.WriteToLog(e.Message + "\n" + e.StackTrace+" 396");
+                // The rows read for an EO that failed are not handed on with the next EO.
+                dictionaryIDONameRoutIDRecords?.Clear();
+            }
+            finally
+            {
+                openedConnection?.Dispose();
             }
 
             #endregion

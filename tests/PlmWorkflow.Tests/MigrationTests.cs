@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using System.Linq;
 using PlmWorkflow_Migration_LN;
 using Xunit;
@@ -65,6 +66,33 @@ namespace PlmWorkflow.Tests
                 Rows("SELECT ROUTE_ID, STEP_ID, COMP, LEVL, IBRP, CWAR FROM MIG_ROUTE_SENDTOPROD_PRM"));
             Assert.Equal(new[] { "P100|100||1", "P200|200|A|1", "P300|300||1" }, Rows("SELECT PROJ, COMP, SITE, SEND FROM MIG_ROUTE_SENDTO_PROD_CMP_PROJ"));
             Assert.Equal(3, Rows("SELECT C.GUID FROM MIG_ROUTE_SENDTO_PROD_CMP_PROJ C JOIN MIG_ROUTE_SENDTOPROD_PRM P ON P.GUID = C.GUID").Count);
+        }
+
+        [Fact]
+        public void ARouteThatFailsLeavesNoRowsForTheNextRoute()
+        {
+            // R1 fails when its renamed step 'wait' has the same ZZ_ID in ROUTE_STEP as in ROUTE_LINE;
+            // R2, migrated next, has no user steps of its own.
+            Execute("UPDATE ROUTE_STEP SET ZZ_ID = 107 WHERE ZZ_ID = 207; DELETE FROM RT_USR_STP WHERE ZZ_ID = 621");
+            try
+            {
+                Reset();
+                using (var connection = StandInFixture.Open())
+                    Program.ExecuteWFData(null, connection, connection.ConnectionString);
+
+                Assert.Equal(new[] { "R1", "R2", "R3" }, Rows("SELECT ROUTE_ID FROM MIG_ROUTE"));
+                Assert.Empty(Rows("SELECT ROUTE_ID FROM MIG_RT_USR_STP"));
+            }
+            finally
+            {
+                Execute("UPDATE ROUTE_STEP SET ZZ_ID = 207 WHERE ROUTE_ID = 'R1' AND STEP_ID = 'wait'; INSERT INTO RT_USR_STP VALUES (621, 'R2', 'USER_B', 'asmith', 'qa')");
+            }
+        }
+
+        private static void Execute(string sql)
+        {
+            using (var connection = StandInFixture.Open())
+                new SqlCommand(sql, connection).ExecuteNonQuery();
         }
 
         [Theory]
