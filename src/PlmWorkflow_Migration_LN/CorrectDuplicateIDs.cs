@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 
 namespace PlmWorkflow_Migration_LN
@@ -1929,7 +1930,7 @@ namespace PlmWorkflow_Migration_LN
                         // This chain of type checks is repeated in the else branch below. Both
                         // copies must handle the same types, or the first column would be
                         // formatted differently from the rest.
-                        if (propPair.Value.GetType() == typeof(string))
+                        if (propPair.Value.GetType() == typeof(string) || propPair.Value.GetType() == typeof(Guid))
                         {
                             cloumnValueListStr += "'" + propPair.Value.ToString().Replace("'", " ") + "'";
                         }
@@ -1938,6 +1939,8 @@ namespace PlmWorkflow_Migration_LN
                                                                                                                                                                                                                                                                                                                   propPair.Value.GetType() == typeof(short) ||
                                                                                                                                                                                                                                                                                                                   propPair.Value.GetType() == typeof(int) ||
                                                                                                                                                                                                                                                                                                                   propPair.Value.GetType() == typeof(long) ||
+                                                                                                                                                                                                                                                                                                                  propPair.Value.GetType() == typeof(decimal) ||
+                                                                                                                                                                                                                                                                                                                  propPair.Value.GetType() == typeof(byte) ||
                                                                                                                                                                                                                                                                                                                   propPair.Value.GetType() == typeof(double)
                            )
                         {
@@ -1947,12 +1950,16 @@ namespace PlmWorkflow_Migration_LN
                             }
                             else
                             {
-                                cloumnValueListStr += propPair.Value.ToString();
+                                cloumnValueListStr += Convert.ToString(propPair.Value, CultureInfo.InvariantCulture);
                             }
                         }
                         else if (propPair.Value.GetType() == typeof(DateTime))
                         {
-                            cloumnValueListStr += "'" + propPair.Value?.ToString() + "'";
+                            cloumnValueListStr += "'" + ((DateTime)propPair.Value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
+                        }
+                        else if (propPair.Value.GetType() == typeof(bool))
+                        {
+                            cloumnValueListStr += (bool)propPair.Value ? "1" : "0";
                         }
                         else if (propPair.Value.GetType() == typeof(DBNull))
                         {
@@ -1963,7 +1970,7 @@ namespace PlmWorkflow_Migration_LN
                     {
                         cloumnValueListStr += " , ";
 
-                        if (propPair.Value.GetType() == typeof(string))
+                        if (propPair.Value.GetType() == typeof(string) || propPair.Value.GetType() == typeof(Guid))
                         {
                             cloumnValueListStr += "'" + propPair.Value.ToString().Replace("'", " ") + "'";
                         }
@@ -1972,6 +1979,8 @@ namespace PlmWorkflow_Migration_LN
                                                                                                                                                                                                                                                                                                                         propPair.Value.GetType() == typeof(short) ||
                                                                                                                                                                                                                                                                                                                         propPair.Value.GetType() == typeof(int) ||
                                                                                                                                                                                                                                                                                                                         propPair.Value.GetType() == typeof(long) ||
+                                                                                                                                                                                                                                                                                                                        propPair.Value.GetType() == typeof(decimal) ||
+                                                                                                                                                                                                                                                                                                                        propPair.Value.GetType() == typeof(byte) ||
                                                                                                                                                                                                                                                                                                                         propPair.Value.GetType() == typeof(double)
                                  )
                         {
@@ -1981,12 +1990,16 @@ namespace PlmWorkflow_Migration_LN
                             }
                             else
                             {
-                                cloumnValueListStr += propPair.Value.ToString();
+                                cloumnValueListStr += Convert.ToString(propPair.Value, CultureInfo.InvariantCulture);
                             }
                         }
                         else if (propPair.Value.GetType() == typeof(DateTime))
                         {
-                            cloumnValueListStr += "'" + propPair.Value?.ToString() + "'";
+                            cloumnValueListStr += "'" + ((DateTime)propPair.Value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
+                        }
+                        else if (propPair.Value.GetType() == typeof(bool))
+                        {
+                            cloumnValueListStr += (bool)propPair.Value ? "1" : "0";
                         }
                         else if (propPair.Value.GetType() == typeof(DBNull))
                         {

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using PlmWorkflow_Migration_LN;
 using Xunit;
 
@@ -87,6 +89,32 @@ namespace PlmWorkflow.Tests
             {
                 Execute("UPDATE ROUTE_STEP SET ZZ_ID = 207 WHERE ROUTE_ID = 'R1' AND STEP_ID = 'wait'; INSERT INTO RT_USR_STP VALUES (621, 'R2', 'USER_B', 'asmith', 'qa')");
             }
+        }
+
+        [Fact]
+        public void ValuesOfEveryTypeAreInsertedUnderADayFirstCulture()
+        {
+            Reset();
+            var columns = new Dictionary<string, List<string>>();
+            var row = new Dictionary<string, object> { ["EO_ID"] = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"), ["PARAM1"] = 1.5m, ["PARAM2"] = true, ["PARAM3"] = (byte)7,
+                                                       ["PARAM4"] = 2.5, ["UPDATED_ON"] = new DateTime(2026, 1, 15, 10, 0, 0, 250) };
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (var connection = StandInFixture.Open())
+                {
+                    new CorrectDuplicateIDs().FetchColumnNames("MIG_EO_LOG", connection, ref columns);
+                    new CorrectDuplicateIDs().InsertRouteDataIntoMIGRouteTables(null, "MIG_EO_LOG", row, connection, null, null, columns);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Equal(new[] { "0f8fad5b-d9cb-469f-a165-70867728950e|1.5|1|7|2.5|2026-01-15T10:00:00.250" },
+                Rows("SELECT EO_ID, PARAM1, PARAM2, PARAM3, PARAM4, UPDATED_ON FROM MIG_EO_LOG"));
         }
 
         private static void Execute(string sql)
