@@ -227,15 +227,15 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
 
                 if (log != null)
                 {
-                    log.LogWrite(@"LOG START: EO_ID = " + str + " ; ROUTE_ID = " + eoid + " ");
-                    log.LogWrite(@"LOG START: getWorkFlowData for EOID = " + str + " ; ROUTE_ID = " + eoid + " ");
+                    log.LogWrite(@"LOG START: EO_ID = " + routeid + " ; ROUTE_ID = " + eoid + " ");
+                    log.LogWrite(@"LOG START: getWorkFlowData for EOID = " + routeid + " ; ROUTE_ID = " + eoid + " ");
                 }
                 // A fresh instance per EO, because each instance keeps its rows and appends its JSON.
                 PlmWorkflowOperations.PlmGetWorkFlowParams plmParams = new PlmWorkflowOperations.PlmGetWorkFlowParams();
                 plmParams.getWorkFlowData(eoid, str, out JSON, ConnectionString, routeid);
                 if (log != null)
                 {
-                    log.LogWrite(@"LOG END: getWorkFlowData for EOID = " + str + " ; ROUTE_ID = " + eoid + " ");
+                    log.LogWrite(@"LOG END: getWorkFlowData for EOID = " + routeid + " ; ROUTE_ID = " + eoid + " ");
                     log.LogWrite(@"LOG START: Steps , Links Extraction from EO JSON string");
                 }
                 JObject json = (JObject)JsonConvert.DeserializeObject(JSON);
@@ -292,7 +292,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 if (log != null)
                 {
                     log.LogWrite(@"LOG END: PrepareEOData ");
-                    log.LogWrite(@"LOG END: EO_ID = " + str + " ; ROUTE_ID = " + eoid + " ");
+                    log.LogWrite(@"LOG END: EO_ID = " + routeid + " ; ROUTE_ID = " + eoid + " ");
                 }
             }
 
