@@ -380,8 +380,8 @@ namespace PlmDbLayer
         }
 
         /// <summary>
-        /// Errors are swallowed; in that case the result is false and dsTables holds an empty
-        /// DataSet.
+        /// On an error the result is false, dsTables holds an empty DataSet and strOutputError the
+        /// error.
         /// </summary>
         internal bool GetAllDbTablesNames(out DataSet dsTables, out string strOutputError)
         {
@@ -402,8 +402,9 @@ namespace PlmDbLayer
                 adapter.Fill(tables);
                 result = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                strOutputError = ex.ToString();
             }
             dsTables = tables;
             return result;
@@ -453,7 +454,7 @@ namespace PlmDbLayer
         /// <summary>
         /// Calling this while a transaction is open counts as success and keeps the existing
         /// transaction, so the isolation level passed in is ignored. An exception gives false with
-        /// an empty error text.
+        /// the exception as error text.
         /// </summary>
         internal bool BeginTransaction(IsolationLevel isolationLevel, out string strOutputError)
         {
@@ -485,8 +486,9 @@ namespace PlmDbLayer
                     result = true;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                strOutputError = ex.ToString();
                 result = false;
             }
             return result;
@@ -522,8 +524,10 @@ namespace PlmDbLayer
                 DbWrapTransaction = null;
                 result = false;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The transaction stays set, so that the caller can roll it back.
+                strOutputError = ex.ToString();
                 result = false;
             }
             finally
@@ -537,8 +541,8 @@ namespace PlmDbLayer
         }
 
         /// <summary>
-        /// Rollback clears the transaction only when it succeeds. If Rollback throws, the
-        /// transaction stays set and a later BeginTransaction will reuse it.
+        /// Rollback clears the transaction, also when it throws, so that a later BeginTransaction
+        /// starts a new one; the exception is then the error, followed by any earlier error.
         /// </summary>
         internal bool Rollback(string strPrevError, out string strError)
         {
@@ -559,8 +563,10 @@ namespace PlmDbLayer
                     strError = "PLM-0040 No Transaction was started.";
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DbWrapTransaction = null;
+                strError = ex.ToString();
                 result = false;
             }
             finally
