@@ -609,6 +609,10 @@ namespace PlmWorkflowOperations
                 // on values left from the previous link when a step has no layout.
                 foreach (JObject child in resultLinks)
                 {
+                    // A link whose step layout cannot be read is left out, and the links after it
+                    // are still drawn.
+                    try
+                    {
                     foreach (JObject childsteps in resultSteps)
                     {
                         if (((Newtonsoft.Json.Linq.JProperty)child.First).Value.ToString() == childsteps["StepID"].ToString())
@@ -808,6 +812,10 @@ namespace PlmWorkflowOperations
                             // Only the first step with a matching ID is used for each link.
                             break;
                         }
+                    }
+                    }
+                    catch (FormatException)
+                    {
                     }
                 }
             }

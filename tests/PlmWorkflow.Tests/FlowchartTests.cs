@@ -77,6 +77,20 @@ namespace PlmWorkflow.Tests
         }
 
         [Fact]
+        public void ALinkToAStepWhoseLayoutCannotBeReadLeavesTheOtherLinksDrawn()
+        {
+            var steps = new JArray { Step("A", "User", 1000, 500), Step("B", "User", 0, 0), Step("C", "User", 2000, 500) };
+            steps[1]["LayoutX"] = steps[1]["LayoutY"] = "";
+            var links = new JArray(new[] { "B", "C" }.Select(to => new JObject { ["Step1"] = "A", ["Step2"] = to }));
+
+            new PlmGetWorkFlowParams().writeResponse("unused", steps, links, "ROUTE", out string jsonString);
+
+            var json = JObject.Parse(jsonString);
+            Assert.Equal(3, json["FlowShapesjsonstring"].Count());
+            Assert.Equal(new[] { "C:190,75-200,75" }, json["FlowLinksjsonstring"].Select(s => (string)s["NextStep"] + ":" + s["startingX"] + "," + s["startingY"] + "-" + s["endingX"] + "," + s["endingY"]));
+        }
+
+        [Fact]
         public void EmptyStepAndLinkArraysGiveEmptyJsonArrays()
         {
             new PlmGetWorkFlowParams().writeResponse("unused", new JArray(), new JArray(), "EO", out string jsonString);
