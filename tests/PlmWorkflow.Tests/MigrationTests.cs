@@ -102,10 +102,11 @@ namespace PlmWorkflow.Tests
             Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
             try
             {
+                var correctDuplicateIDs = new CorrectDuplicateIDs();
                 using (var connection = StandInFixture.Open())
                 {
-                    new CorrectDuplicateIDs().FetchColumnNames("MIG_EO_LOG", connection, ref columns);
-                    new CorrectDuplicateIDs().InsertRouteDataIntoMIGRouteTables(null, "MIG_EO_LOG", row, connection, null, null, columns);
+                    correctDuplicateIDs.FetchColumnNames("MIG_EO_LOG", connection, ref columns);
+                    correctDuplicateIDs.InsertRouteDataIntoMIGRouteTables(null, "MIG_EO_LOG", row, connection, null, null, columns);
                 }
             }
             finally
