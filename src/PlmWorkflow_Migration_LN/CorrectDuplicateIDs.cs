@@ -2201,7 +2201,7 @@ namespace PlmWorkflow_Migration_LN
                     int lineType = Convert.ToInt16(objPairVal["LINE_TYPE"]);
                     // Choice lines are kept for every arrow, whatever their instructions, and are
                     // pruned further down.
-                    if (insID == fromInstr || insID == toInstr || lineType == (int)LineTypesNinject.Choice)
+                    if (insID == fromInstr || insID == toInstr || lineType == (int)LineTypes.Choice)
                     {
                         if (!objPairValuesMIG_RL.Contains(objPairVal))
                         {
@@ -2271,7 +2271,7 @@ namespace PlmWorkflow_Migration_LN
             foreach (Dictionary<string, object> uniqueRLPropPairs in new List<Dictionary<string, object>>(objPairValuesMIG_RL))
             {
 
-                if (Convert.ToInt16(uniqueRLPropPairs["LINE_TYPE"]) == (int)LineTypesNinject.Flow)
+                if (Convert.ToInt16(uniqueRLPropPairs["LINE_TYPE"]) == (int)LineTypes.Flow)
                 {
 
                     // A flow line whose PREV equals its own INSTR_ID has no predecessor and is not
@@ -2319,7 +2319,7 @@ namespace PlmWorkflow_Migration_LN
                         }
                     }
                 }
-                if (Convert.ToInt16(uniqueRLPropPairs["LINE_TYPE"]) == (int)LineTypesNinject.Choice)
+                if (Convert.ToInt16(uniqueRLPropPairs["LINE_TYPE"]) == (int)LineTypes.Choice)
                 {
                     string INDLLINSTR = uniqueRLPropPairs["PREV_INSTR_ID"].ToString();
                     string INSTR = uniqueRLPropPairs["INSTR_ID"].ToString();
