@@ -217,33 +217,31 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
 
             if (log != null)
                 log.LogWrite(@"LOG START: Looping through EO_ID collection without REJECT templates");
-            // FetchEODataAndCorrectionData adds entries as (EO_ID, ROUTE_ID). Here Key is
-            // therefore the EO_ID and Value the ROUTE_ID, whatever the local names say. Both go to
-            // getWorkFlowData in that order.
+            // FetchEODataAndCorrectionData adds entries as (EO_ID, ROUTE_ID).
             foreach (var item in EOIDCollection)
             {
-                string routeid = item.Key;
-                string eoid = item.Value;
+                string eoid = item.Key;
+                string routeid = item.Value;
 
                 if (log != null)
                 {
-                    log.LogWrite(@"LOG START: EO_ID = " + routeid + " ; ROUTE_ID = " + eoid + " ");
-                    log.LogWrite(@"LOG START: getWorkFlowData for EOID = " + routeid + " ; ROUTE_ID = " + eoid + " ");
+                    log.LogWrite(@"LOG START: EO_ID = " + eoid + " ; ROUTE_ID = " + routeid + " ");
+                    log.LogWrite(@"LOG START: getWorkFlowData for EOID = " + eoid + " ; ROUTE_ID = " + routeid + " ");
                 }
                 // A fresh instance per EO, because each instance keeps its rows and appends its JSON.
                 PlmWorkflowOperations.PlmGetWorkFlowParams plmParams = new PlmWorkflowOperations.PlmGetWorkFlowParams();
-                plmParams.getWorkFlowData(eoid, str, out JSON, ConnectionString, routeid);
+                plmParams.getWorkFlowData(routeid, str, out JSON, ConnectionString, eoid);
                 if (log != null)
                 {
-                    log.LogWrite(@"LOG END: getWorkFlowData for EOID = " + routeid + " ; ROUTE_ID = " + eoid + " ");
+                    log.LogWrite(@"LOG END: getWorkFlowData for EOID = " + eoid + " ; ROUTE_ID = " + routeid + " ");
                     log.LogWrite(@"LOG START: Steps , Links Extraction from EO JSON string");
                 }
                 JObject json = (JObject)JsonConvert.DeserializeObject(JSON);
-                Dictionary<int, string[]> steps = new Dictionary<int, string[]>();
-                Dictionary<string, int[]> links = new Dictionary<string, int[]>();
+                Dictionary<int, string[]> links = new Dictionary<int, string[]>();
+                Dictionary<string, int[]> shapes = new Dictionary<string, int[]>();
 
-                // steps is keyed by link position (0, 1, 2, ...) and holds {PreviousStep,
-                // NextStep}. links is keyed by step_id and holds {x, y}. A repeated step_id makes
+                // links is keyed by link position (0, 1, 2, ...) and holds {PreviousStep,
+                // NextStep}. shapes is keyed by step_id and holds {x, y}. A repeated step_id makes
                 // Add throw. An empty JSON object leaves both maps empty, and preparation still
                 // runs with them.
                 if (json.HasValues)
@@ -262,7 +260,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                         string previousStep = jv.SelectToken("PreviousStep").Value<string>();
                         string nextStep = jv.SelectToken("NextStep").Value<string>();
 
-                        steps.Add(x, new string[2] { previousStep, nextStep });
+                        links.Add(x, new string[2] { previousStep, nextStep });
                         x++;
                     }
 
@@ -271,7 +269,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                         string stepId = jv.SelectToken("step_id").Value<string>();
                         int xPos = jv.SelectToken("x").Value<int>();
                         int yPos = jv.SelectToken("y").Value<int>();
-                        links.Add(stepId, new int[2] { xPos, yPos });
+                        shapes.Add(stepId, new int[2] { xPos, yPos });
                     }
                     jfShapesChild = null;
                     FlowShapesObj = null;
@@ -288,11 +286,11 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 }
 
 
-                correctDuplicateIDs.PrepareEOData(log, connection, ConnectionString, eoid, steps, links, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, EORTSystemStepNewData, EORTStepNewData, newPrmVals, routeid);
+                correctDuplicateIDs.PrepareEOData(log, connection, ConnectionString, routeid, links, shapes, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, EORTSystemStepNewData, EORTStepNewData, newPrmVals, eoid);
                 if (log != null)
                 {
                     log.LogWrite(@"LOG END: PrepareEOData ");
-                    log.LogWrite(@"LOG END: EO_ID = " + routeid + " ; ROUTE_ID = " + eoid + " ");
+                    log.LogWrite(@"LOG END: EO_ID = " + eoid + " ; ROUTE_ID = " + routeid + " ");
                 }
             }
 
@@ -316,7 +314,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
         {
             string str = string.Empty;
             string JSON = string.Empty;
-            CorrectDuplicateIDs crptDup = new CorrectDuplicateIDs();
+            CorrectDuplicateIDs correctDuplicateIDs = new CorrectDuplicateIDs();
             // Correction maps and the route list must be loaded before the loop, because
             // PrepareRouteData reads them for every route.
             FetchRouteDataAndCorrectionData(log, connection, MIGTableNameList, RTSystemStepNewData, RTStepNewData, newPrmVals, out RouteIDCollection);
@@ -341,10 +339,10 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                     log.LogWrite(@"LOG START: Steps , Links Extraction from JSON string");
                 }
                 JObject json = (JObject)JsonConvert.DeserializeObject(JSON);
-                Dictionary<int, string[]> steps = new Dictionary<int, string[]>();
-                Dictionary<string, int[]> links = new Dictionary<string, int[]>();
+                Dictionary<int, string[]> links = new Dictionary<int, string[]>();
+                Dictionary<string, int[]> shapes = new Dictionary<string, int[]>();
 
-                // This is the same extraction as for EOs. steps is keyed by link order, and links
+                // This is the same extraction as for EOs. links is keyed by link order, and shapes
                 // by step_id, which must be unique.
                 if (json.HasValues)
                 {
@@ -363,7 +361,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                         string previousStep = jv.SelectToken("PreviousStep").Value<string>();
                         string nextStep = jv.SelectToken("NextStep").Value<string>();
 
-                        steps.Add(x, new string[2] { previousStep, nextStep });
+                        links.Add(x, new string[2] { previousStep, nextStep });
                         x++;
                     }
 
@@ -372,7 +370,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                         string stepId = jv.SelectToken("step_id").Value<string>();
                         int xPos = jv.SelectToken("x").Value<int>();
                         int yPos = jv.SelectToken("y").Value<int>();
-                        links.Add(stepId, new int[2] { xPos, yPos });
+                        shapes.Add(stepId, new int[2] { xPos, yPos });
                     }
                     jfShapesChild = null;
                     FlowShapesObj = null;
@@ -386,7 +384,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                     log.LogWrite(@"LOG START: PrepareRouteData ");
                 }
 
-                crptDup.PrepareRouteData(log, connection, ConnectionString, _route.ToString(), steps, links, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, RTSystemStepNewData, RTStepNewData, newPrmVals);
+                correctDuplicateIDs.PrepareRouteData(log, connection, ConnectionString, _route.ToString(), links, shapes, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, RTSystemStepNewData, RTStepNewData, newPrmVals);
 
                 if (log != null)
                 {
@@ -402,7 +400,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 log.LogWrite(@"LOG START: Migrating ROUTE TOOL PARAM data to interim MIG Param tables");
 
             // Route tool parameters are written once, after all routes have been prepared.
-            crptDup.InsertRouteToolDataIntoRouteToolParamTables(log, connection, ref needToAddTo_ROUTE_TOOL_PARAM);
+            correctDuplicateIDs.InsertRouteToolDataIntoRouteToolParamTables(log, connection, ref needToAddTo_ROUTE_TOOL_PARAM);
 
             if (log != null)
                 log.LogWrite(@"LOG END: Migrating ROUTE TOOL PARAM data to interim MIG Param tables");
