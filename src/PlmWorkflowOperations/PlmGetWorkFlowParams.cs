@@ -418,7 +418,7 @@ namespace PlmWorkflowOperations
         private string DrawWorkFlowShapes(JArray resultSteps, JArray resultLinks)
         {
             string FlowShapesjsonstring = "[";
-            int FlowLinksjsonstringrecordLength;
+            int FlowShapesjsonstringrecordLength;
             try
             {
                 string LayoutX = string.Empty;
@@ -523,17 +523,17 @@ namespace PlmWorkflowOperations
                 return "";
             }
 
-            FlowLinksjsonstringrecordLength = FlowShapesjsonstring.Length;
-            if (FlowLinksjsonstringrecordLength > 1)
+            FlowShapesjsonstringrecordLength = FlowShapesjsonstring.Length;
+            if (FlowShapesjsonstringrecordLength > 1)
             {
                 // Each object is written with a trailing comma, and the last one is trimmed here.
                 // For example, "[{..},{..}," becomes "[{..},{..}". With no steps the string is
                 // just "[", which skips this block and yields "[]".
-                int indOfPwd = FlowShapesjsonstring.LastIndexOf(',');
+                int indOfLastComma = FlowShapesjsonstring.LastIndexOf(',');
 
-                if (indOfPwd == FlowLinksjsonstringrecordLength - 1)
+                if (indOfLastComma == FlowShapesjsonstringrecordLength - 1)
                 {
-                    FlowShapesjsonstring = FlowShapesjsonstring.Substring(0, FlowLinksjsonstringrecordLength - 1);
+                    FlowShapesjsonstring = FlowShapesjsonstring.Substring(0, FlowShapesjsonstringrecordLength - 1);
                 }
             }
 
@@ -569,13 +569,13 @@ namespace PlmWorkflowOperations
             FlowLinksjsonstringrecordLength = FlowLinksjsonstring.Length;
             if (FlowLinksjsonstringrecordLength > 1)
             {
-                int indOfPwd = FlowLinksjsonstring.LastIndexOf(',');
+                int indOfLastComma = FlowLinksjsonstring.LastIndexOf(',');
 
                 // len - (len - i) reduces to i, so this test holds for any result of LastIndexOf,
                 // and the cut always falls at the last comma.
-                if (indOfPwd == FlowLinksjsonstringrecordLength - (FlowLinksjsonstringrecordLength - indOfPwd))
+                if (indOfLastComma == FlowLinksjsonstringrecordLength - (FlowLinksjsonstringrecordLength - indOfLastComma))
                 {
-                    FlowLinksjsonstring = FlowLinksjsonstring.Substring(0, FlowLinksjsonstringrecordLength - (FlowLinksjsonstringrecordLength - indOfPwd));
+                    FlowLinksjsonstring = FlowLinksjsonstring.Substring(0, FlowLinksjsonstringrecordLength - (FlowLinksjsonstringrecordLength - indOfLastComma));
                 }
             }
 
@@ -827,13 +827,13 @@ namespace PlmWorkflowOperations
             FlowLinksjsonstringrecordLength = FlowLinksjsonstring.Length;
             if (FlowLinksjsonstringrecordLength > 1)
             {
-                int indOfPwd = FlowLinksjsonstring.LastIndexOf(',');
+                int indOfLastComma = FlowLinksjsonstring.LastIndexOf(',');
 
                 // This has the same trim as in DrawWorkFlowLinks: the string is cut at the last
                 // comma. With no links, LastIndexOf returns -1 and the test still holds.
-                if (indOfPwd == FlowLinksjsonstringrecordLength - (FlowLinksjsonstringrecordLength - indOfPwd))
+                if (indOfLastComma == FlowLinksjsonstringrecordLength - (FlowLinksjsonstringrecordLength - indOfLastComma))
                 {
-                    FlowLinksjsonstring = FlowLinksjsonstring.Substring(0, FlowLinksjsonstringrecordLength - (FlowLinksjsonstringrecordLength - indOfPwd));
+                    FlowLinksjsonstring = FlowLinksjsonstring.Substring(0, FlowLinksjsonstringrecordLength - (FlowLinksjsonstringrecordLength - indOfLastComma));
                 }
             }
 

@@ -2064,12 +2064,12 @@ namespace PlmWorkflow_Migration_LN
 
             #region
             // concatinates all the returned values and the columns to generalized insert basic query to insert the results of the static query into MIG TABLES.
-            SqlCommand cmdtest = new SqlCommand(String.Format("insert into " + IDOName + " ({0}) Values ({1})", cloumnListStr, cloumnValueListStr), connection);
+            SqlCommand insertCmd = new SqlCommand(String.Format("insert into " + IDOName + " ({0}) Values ({1})", cloumnListStr, cloumnValueListStr), connection);
             try
             {
-                cmdtest.CommandTimeout = 0;
+                insertCmd.CommandTimeout = 0;
 
-                cmdtest.ExecuteNonQuery();
+                insertCmd.ExecuteNonQuery();
             }
             catch (Exception err)
             {
@@ -2321,17 +2321,17 @@ namespace PlmWorkflow_Migration_LN
                 }
                 if (Convert.ToInt16(uniqueRLPropPairs["LINE_TYPE"]) == (int)LineTypes.Choice)
                 {
-                    string INDLLINSTR = uniqueRLPropPairs["PREV_INSTR_ID"].ToString();
-                    string INSTR = uniqueRLPropPairs["INSTR_ID"].ToString();
+                    string prevInstrId = uniqueRLPropPairs["PREV_INSTR_ID"].ToString();
+                    string instrId = uniqueRLPropPairs["INSTR_ID"].ToString();
                     bool stepIDExists = false;
                     // A Choice line whose PREV instruction was not updated by any arrow is
                     // removed. If no row with its INSTR_ID exists, this while loop never ends.
-                    while (!dictRLProps.ContainsKey(INDLLINSTR))
+                    while (!dictRLProps.ContainsKey(prevInstrId))
                     {
 
                         foreach (Dictionary<string, object> uniqueRLPropPair in objPairValuesMIG_RL)
                         {
-                            if (uniqueRLPropPair["INSTR_ID"].Equals(INSTR))
+                            if (uniqueRLPropPair["INSTR_ID"].Equals(instrId))
                             {
                                 objPairValuesMIG_RL.Remove(uniqueRLPropPair);
                                 stepIDExists = true;
@@ -2346,32 +2346,32 @@ namespace PlmWorkflow_Migration_LN
                 }
             }
 
-            Dictionary<string, List<string>> ndtptDLLINSTRs = new Dictionary<string, List<string>>(dictToINSTRs);
-            Dictionary<string, List<string>> ndtnextDLLINSTRs = new Dictionary<string, List<string>>(dictToNINSTRs);
+            Dictionary<string, List<string>> multiNextINSTRs = new Dictionary<string, List<string>>(dictToINSTRs);
+            Dictionary<string, List<string>> multiPrevINSTRs = new Dictionary<string, List<string>>(dictToNINSTRs);
             foreach (KeyValuePair<string, List<string>> item in dictToINSTRs)
             {
-                // Only instructions with at least two predecessors (or successors) are kept. Those
-                // need an extra line row for each extra link.
+                // Only instructions with at least two successors (or, below, predecessors) are kept.
+                // Those need an extra line row for each extra link.
                 if (item.Value.Count < 2)
                 {
-                    ndtptDLLINSTRs.Remove(item.Key);
+                    multiNextINSTRs.Remove(item.Key);
                 }
             }
             dictToINSTRs.Clear();
-            dictToINSTRs = new Dictionary<string, List<string>>(ndtptDLLINSTRs);
+            dictToINSTRs = new Dictionary<string, List<string>>(multiNextINSTRs);
             foreach (KeyValuePair<string, List<string>> item in dictToNINSTRs)
             {
                 if (item.Value.Count < 2)
                 {
-                    ndtnextDLLINSTRs.Remove(item.Key);
+                    multiPrevINSTRs.Remove(item.Key);
                 }
             }
             dictToNINSTRs.Clear();
-            dictToNINSTRs = new Dictionary<string, List<string>>(ndtnextDLLINSTRs);
+            dictToNINSTRs = new Dictionary<string, List<string>>(multiPrevINSTRs);
             // for endstep issue
-            if (ndtptDLLINSTRs.Count > 0)
+            if (multiNextINSTRs.Count > 0)
             {
-                foreach (KeyValuePair<string, List<string>> item in ndtptDLLINSTRs)
+                foreach (KeyValuePair<string, List<string>> item in multiNextINSTRs)
                 {
                     if (dictRLProps.ContainsKey(item.Key))
                     {
@@ -2386,9 +2386,9 @@ namespace PlmWorkflow_Migration_LN
                         }
                     }
                 }
-                ndtptDLLINSTRs.Clear();
-                ndtptDLLINSTRs = new Dictionary<string, List<string>>(dictToINSTRs);
-                foreach (KeyValuePair<string, List<string>> uniquepair in ndtptDLLINSTRs)
+                multiNextINSTRs.Clear();
+                multiNextINSTRs = new Dictionary<string, List<string>>(dictToINSTRs);
+                foreach (KeyValuePair<string, List<string>> uniquepair in multiNextINSTRs)
                 {
                     foreach (KeyValuePair<string, Dictionary<string, object>> rlPair in uniqueRLProps)
                     {
@@ -2417,9 +2417,9 @@ namespace PlmWorkflow_Migration_LN
                     }
                 }
             }
-            if (ndtnextDLLINSTRs.Count > 0)
+            if (multiPrevINSTRs.Count > 0)
             {
-                foreach (KeyValuePair<string, List<string>> item in ndtnextDLLINSTRs)
+                foreach (KeyValuePair<string, List<string>> item in multiPrevINSTRs)
                 {
                     if (dictRLProps.ContainsKey(item.Key))
                     {
@@ -2432,9 +2432,9 @@ namespace PlmWorkflow_Migration_LN
                         }
                     }
                 }
-                ndtnextDLLINSTRs.Clear();
-                ndtnextDLLINSTRs = new Dictionary<string, List<string>>(dictToNINSTRs);
-                foreach (KeyValuePair<string, List<string>> uniquepair in ndtnextDLLINSTRs)
+                multiPrevINSTRs.Clear();
+                multiPrevINSTRs = new Dictionary<string, List<string>>(dictToNINSTRs);
+                foreach (KeyValuePair<string, List<string>> uniquepair in multiPrevINSTRs)
                 {
                     foreach (KeyValuePair<string, Dictionary<string, object>> rlPair in uniqueRLProps)
                     {
