@@ -126,8 +126,6 @@ namespace PlmWorkflowOperations
                             WorkflowNode wfnode = new WorkflowNode();
                             wfnode.nexts = new List<WorkflowNode>(1);
                             wfnode.prevs = new List<WorkflowNode>(1);
-                            wfnode.nexts = new List<WorkflowNode>(1);
-                            wfnode.prevs = new List<WorkflowNode>(1);
                             wfnode.InstrID = reader1.GetValue(0).ToString();
                             wfnode.PrevInstrID = reader1.GetValue(1).ToString();
                             wfnode.NextInstrID = reader1.GetValue(2).ToString();
@@ -463,7 +461,7 @@ namespace PlmWorkflowOperations
                                 // 30 to the right and 25 up, which is half the 50-unit step
                                 // height.
                                 width = width + 30;
-                                height = height - (int)(heightUsr / 2);
+                                height = height - heightUsr / 2;
                             }
                         }
                         if (LayoutX != "" && LayoutY != "")
@@ -516,7 +514,7 @@ namespace PlmWorkflowOperations
                     FlowShapesjsonstring = FlowShapesjsonstring + "},";
                 }
             }
-            catch (FormatException formatException)
+            catch (FormatException)
             {
                 // A FormatException anywhere in the loop discards every shape already built, and
                 // the caller receives an empty string in place of an array.
@@ -561,7 +559,7 @@ namespace PlmWorkflowOperations
                     FlowLinksjsonstring = FlowLinksjsonstring + "{PreviousStep:" + ((Newtonsoft.Json.Linq.JProperty)child.First).Value.ToString() + ",NextStep:" + ((Newtonsoft.Json.Linq.JProperty)child.First.Next).Value.ToString() + "},";
                 }
             }
-            catch (FormatException formatException)
+            catch (FormatException)
             {
 
             }
@@ -819,7 +817,7 @@ namespace PlmWorkflowOperations
                     }
                 }
             }
-            catch (FormatException formatException)
+            catch (FormatException)
             {
 
             }

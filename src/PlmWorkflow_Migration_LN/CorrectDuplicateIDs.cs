@@ -603,14 +603,6 @@ namespace PlmWorkflow_Migration_LN
                             {
                                 zzid= propPair.Value.ToString();
                             }
-                            if (propPair.Key == "EO_ID")
-                            {
-                                var EOIDstr= propPair.Value.ToString();
-                            }
-                            if (propPair.Key == "ROUTE_ID")
-                            {
-                                var routidstr = propPair.Value.ToString();
-                            }
                             if (propPair.Key == "STEP_ID")
                             {
 
@@ -623,7 +615,6 @@ namespace PlmWorkflow_Migration_LN
                                     // store the the new STEP_ID in modifiedValues
                                     // modified the source and target STEP_ID values for all the routeline in this route, using the above stored info
                                     string stepId = propPair.Value.ToString();
-                                    string key1 = propPair.Key.ToString();
                                     if (stepIdsList.Contains(stepId))
                                     { 
                                         // The first spelling of a step ID is stored under its
@@ -738,7 +729,6 @@ namespace PlmWorkflow_Migration_LN
                                 if (tableName.Equals("MIG_ROUTE_LINE") || tableName.Equals("MIG_EO_ROUTE_LINE"))
                                 {
                                     string instrId = propPair.Value.ToString();
-                                    string key1 = propPair.Key.ToString();
                                     if (log != null)
                                     {
                                         log.LogWrite("LOG START: correct Case Sensitive INSTR_ID = " + instrId + " ;");
@@ -806,11 +796,11 @@ namespace PlmWorkflow_Migration_LN
                                                     {
                                                         if (instrIDCounter > 9)
                                                         {
-                                                            duplicateInstrID = newInstrID.ToString().Substring(0,4) + instrIDCounter;
+                                                            duplicateInstrID = newInstrID.Substring(0,4) + instrIDCounter;
                                                         }
                                                         else
                                                         {
-                                                            duplicateInstrID = newInstrID.ToString().Substring(0, 4)+"0" + instrIDCounter;
+                                                            duplicateInstrID = newInstrID.Substring(0, 4)+"0" + instrIDCounter;
                                                         }
                                                     }
 
@@ -835,11 +825,11 @@ namespace PlmWorkflow_Migration_LN
                                                 {
                                                     if (instrIDCounter > 9)
                                                     {
-                                                        duplicateInstrID = newInstrID.ToString().Substring(0, 4) + instrIDCounter;
+                                                        duplicateInstrID = newInstrID.Substring(0, 4) + instrIDCounter;
                                                     }
                                                     else
                                                     {
-                                                        duplicateInstrID = newInstrID.ToString().Substring(0, 4) + "0" + instrIDCounter;
+                                                        duplicateInstrID = newInstrID.Substring(0, 4) + "0" + instrIDCounter;
                                                     }
                                                 }
 
@@ -899,7 +889,7 @@ namespace PlmWorkflow_Migration_LN
                                 // The previous and next instruction references are mapped the same
                                 // way as INSTR_ID, so links between route lines still point at the
                                 // renamed instructions.
-                                if (Convert.ToBoolean(duplicateInstrIds.TryGetValue(insInstIDstr.ToString(), out newInstrIDstr)))
+                                if (duplicateInstrIds.TryGetValue(insInstIDstr.ToString(), out newInstrIDstr))
                                 {
                                     objPairValues[j]["INSTR_ID"] = newInstrIDstr;
                                 }
@@ -907,7 +897,7 @@ namespace PlmWorkflow_Migration_LN
 
                             if (objPairValues[j].TryGetValue("PREV_INSTR_ID", out insInstIDstr))
                             {
-                                if (Convert.ToBoolean(duplicateInstrIds.TryGetValue(insInstIDstr.ToString(), out newInstrIDstr)))
+                                if (duplicateInstrIds.TryGetValue(insInstIDstr.ToString(), out newInstrIDstr))
                                 {
                                     objPairValues[j]["PREV_INSTR_ID"] = newInstrIDstr;
                                 }
@@ -916,7 +906,7 @@ namespace PlmWorkflow_Migration_LN
 
                             if (objPairValues[j].TryGetValue("NEXT_INSTR_ID", out insInstIDstr))
                             {
-                                if (Convert.ToBoolean(duplicateInstrIds.TryGetValue(insInstIDstr.ToString(), out newInstrIDstr)))
+                                if (duplicateInstrIds.TryGetValue(insInstIDstr.ToString(), out newInstrIDstr))
                                 {
                                     objPairValues[j]["NEXT_INSTR_ID"] = newInstrIDstr;
                                 }
@@ -927,7 +917,7 @@ namespace PlmWorkflow_Migration_LN
                         {
                             if (objPairValues[j].TryGetValue("STEP_ID", out stepIdstr))
                             {
-                                if (Convert.ToBoolean(duplicateStepIds.TryGetValue(stepIdstr.ToString(), out newStepIdstr)))
+                                if (duplicateStepIds.TryGetValue(stepIdstr.ToString(), out newStepIdstr))
                                 {
                                     KeepShape(ShapesArray, stepIdstr.ToString(), newStepIdstr.ToString());
                                     objPairValues[j]["STEP_ID"] = newStepIdstr;
@@ -1589,7 +1579,7 @@ namespace PlmWorkflow_Migration_LN
             {
                 #region
 
-                updateQuery = string.Format("insert into MIG_EO_CHECKIN_PRM");
+                updateQuery = "insert into MIG_EO_CHECKIN_PRM";
                 updateQuery += " select TP.EO_ID, TP.ROUTE_ID, TP.STEP_ID, TP.PRM_VALUE ";
                 updateQuery += " from MIG_EO_RT_TOOL_PRM TP";
                 updateQuery += " LEFT JOIN NINTRA_TOOL NT ON TP.TOOL_KEY = NT.TOOL_KEY";

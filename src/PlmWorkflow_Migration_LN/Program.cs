@@ -248,8 +248,6 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 {
                     var FlowLinksObj = json.SelectToken("FlowLinksjsonstring");
                     var FlowShapesObj = json.SelectToken("FlowShapesjsonstring");
-                    var FlowlinksCount = FlowLinksObj.Count();
-                    var FlowshapesCount = FlowShapesObj.Count();
 
                     IEnumerable<JToken> jfLinksChild = FlowLinksObj.Children();
                     IEnumerable<JToken> jfShapesChild = FlowShapesObj.Children();
@@ -271,13 +269,10 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                         int yPos = jv.SelectToken("y").Value<int>();
                         shapes.Add(stepId, new int[2] { xPos, yPos });
                     }
-                    jfShapesChild = null;
-                    FlowShapesObj = null;
                 }
                 // The parsed token tree is emptied after extraction, because only the two
                 // dictionaries are passed on.
                 json.RemoveAll();
-                json = null;
 
                 if (log != null)
                 {
@@ -331,7 +326,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 }
                 // A fresh instance per route, because each instance keeps its rows and appends its JSON.
                 PlmWorkflowOperations.PlmGetWorkFlowParams plmParams = new PlmWorkflowOperations.PlmGetWorkFlowParams();
-                plmParams.getWorkFlowData(_route.ToString(), str, out JSON, ConnectionString);
+                plmParams.getWorkFlowData(_route, str, out JSON, ConnectionString);
 
                 if (log != null)
                 {
@@ -348,8 +343,6 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 {
                     var FlowLinksObj = json.SelectToken("FlowLinksjsonstring");
                     var FlowShapesObj = json.SelectToken("FlowShapesjsonstring");
-                    var FlowlinksCount = FlowLinksObj.Count();
-                    var FlowshapesCount = FlowShapesObj.Count();
 
                     IEnumerable<JToken> jfLinksChild = FlowLinksObj.Children();
                     IEnumerable<JToken> jfShapesChild = FlowShapesObj.Children();
@@ -372,11 +365,8 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                         int yPos = jv.SelectToken("y").Value<int>();
                         shapes.Add(stepId, new int[2] { xPos, yPos });
                     }
-                    jfShapesChild = null;
-                    FlowShapesObj = null;
                 }
                 json.RemoveAll();
-                json = null;
 
                 if (log != null)
                 {
@@ -384,7 +374,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                     log.LogWrite(@"LOG START: PrepareRouteData ");
                 }
 
-                correctDuplicateIDs.PrepareRouteData(log, connection, ConnectionString, _route.ToString(), links, shapes, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, RTSystemStepNewData, RTStepNewData, newPrmVals);
+                correctDuplicateIDs.PrepareRouteData(log, connection, ConnectionString, _route, links, shapes, RejectEOIDCollection, ref columnNamesCollection, MIGTableNameList, RTSystemStepNewData, RTStepNewData, newPrmVals);
 
                 if (log != null)
                 {
@@ -430,7 +420,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 // which maps to NEW_STEP_ID. Rows with a blank new id are skipped, so those steps
                 // keep their id. DISTINCT covers all three columns, so two different new ids for
                 // the same key make Add throw.
-                string key = idrr.GetValue(0).ToString() + ";" + idrr.GetString(1).ToString();
+                string key = idrr.GetValue(0).ToString() + ";" + idrr.GetString(1);
                 string val = idrr.GetValue(2).ToString();
 
                 if (!string.IsNullOrEmpty(val) && !string.IsNullOrWhiteSpace(val))
@@ -455,7 +445,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
             {
                 // The key is "ROUTE_ID;STEP_ID;SYSTEM_CMD_TEXT", for example "R1;10;cmd". The
                 // value is the replacement command text. Blank replacements are skipped.
-                string key = idrr.GetValue(0).ToString() + ";" + idrr.GetString(1).ToString() + ";" + idrr.GetString(2).ToString();
+                string key = idrr.GetValue(0).ToString() + ";" + idrr.GetString(1) + ";" + idrr.GetString(2);
                 string val = idrr.GetValue(3).ToString();
 
                 if (!string.IsNullOrEmpty(val) && !string.IsNullOrWhiteSpace(val))
@@ -594,7 +584,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
 
             while (idrr.Read())
             {
-                string key = idrr.GetValue(0).ToString() + ";" + idrr.GetString(1).ToString() + ";" + idrr.GetString(2).ToString();
+                string key = idrr.GetValue(0).ToString() + ";" + idrr.GetString(1) + ";" + idrr.GetString(2);
                 string val = idrr.GetValue(3).ToString();
 
                 if (!string.IsNullOrEmpty(val) && !string.IsNullOrWhiteSpace(val))
@@ -617,7 +607,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
 
             while (idrr.Read())
             {
-                string key = idrr.GetValue(0).ToString() + ";" + idrr.GetString(1).ToString();
+                string key = idrr.GetValue(0).ToString() + ";" + idrr.GetString(1);
                 string val = idrr.GetValue(2).ToString();
 
                 if (!string.IsNullOrEmpty(val) && !string.IsNullOrWhiteSpace(val))
@@ -783,7 +773,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                     // "100" and project "P1", the result is "100~P1". An unknown project maps to
                     // an empty string.
                     if (foundProject)
-                        valPRM = erpCompany.ToString() + "~" + prmValue1.Trim();
+                        valPRM = erpCompany + "~" + prmValue1.Trim();
                     else
                         valPRM = "";
                 }
@@ -818,7 +808,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                     w.WriteLine("-------------------------------");
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
@@ -835,7 +825,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 string result = System.Configuration.ConfigurationSettings.AppSettings[key] ?? " ";
                 return result;
             }
-            catch (System.Configuration.ConfigurationException ex)
+            catch (System.Configuration.ConfigurationException)
             {
                 Console.WriteLine("Error reading app settings");
             }
