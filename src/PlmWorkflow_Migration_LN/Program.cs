@@ -196,7 +196,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
         #region Migrate Data of EO
         public static void ExecuteEOData(LogWriter log, SqlConnection connection, string ConnectionString, int iStatus, DateTime datetime1, DateTime datetime2, bool b_datetime1 = false, bool b_datetime2 = false, bool b_inputStatus = false)
         {
-            string str = string.Empty;
+            string type = string.Empty;
             string JSON = string.Empty;
             CorrectDuplicateIDs correctDuplicateIDs = new CorrectDuplicateIDs();
 
@@ -230,7 +230,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 }
                 // A fresh instance per EO, because each instance keeps its rows and appends its JSON.
                 PlmWorkflowOperations.PlmGetWorkFlowParams plmParams = new PlmWorkflowOperations.PlmGetWorkFlowParams();
-                plmParams.getWorkFlowData(routeid, str, out JSON, ConnectionString, eoid);
+                plmParams.getWorkFlowData(routeid, type, out JSON, ConnectionString, eoid);
                 if (log != null)
                 {
                     log.LogWrite(@"LOG END: getWorkFlowData for EOID = " + eoid + " ; ROUTE_ID = " + routeid + " ");
@@ -307,7 +307,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
         #region Migrate Data of ROUTE
         public static void ExecuteWFData(LogWriter log, SqlConnection connection, string ConnectionString)
         {
-            string str = string.Empty;
+            string type = string.Empty;
             string JSON = string.Empty;
             CorrectDuplicateIDs correctDuplicateIDs = new CorrectDuplicateIDs();
             // Correction maps and the route list must be loaded before the loop, because
@@ -326,7 +326,7 @@ TRUNCATE TABLE MIG_ROUTE_DISTRIBUTION_PRM";
                 }
                 // A fresh instance per route, because each instance keeps its rows and appends its JSON.
                 PlmWorkflowOperations.PlmGetWorkFlowParams plmParams = new PlmWorkflowOperations.PlmGetWorkFlowParams();
-                plmParams.getWorkFlowData(_route, str, out JSON, ConnectionString);
+                plmParams.getWorkFlowData(_route, type, out JSON, ConnectionString);
 
                 if (log != null)
                 {
