@@ -31,6 +31,13 @@ namespace PlmWorkflow.Tests
                 Program.RemoveInterimTablesData(connection, true, true);
         }
 
+        private static void MigrateRoutes()
+        {
+            Reset();
+            using (var connection = StandInFixture.Open())
+                Program.ExecuteWFData(null, connection, connection.ConnectionString);
+        }
+
         private static void MigrateEOs(int status, DateTime from, DateTime to, bool fromChecked, bool toChecked, bool statusChecked)
         {
             Reset();
@@ -41,9 +48,7 @@ namespace PlmWorkflow.Tests
         [Fact]
         public void RoutesAreMigratedCorrectedAndTheirToolParametersFilled()
         {
-            Reset();
-            using (var connection = StandInFixture.Open())
-                Program.ExecuteWFData(null, connection, connection.ConnectionString);
+            MigrateRoutes();
 
             Assert.Equal(new[] { "R1", "R2", "R3" }, Rows("SELECT ROUTE_ID FROM MIG_ROUTE"));
             Assert.Equal(new[] { "R1|BEGIN|10|50", "R1|CHKIN|100|10", "R1|CHKOUT1|130|10", "R1|USER_A|70|50", "R1|WAIT|130|70", "R1|ZZZ000000001|100|30", "R2|BEGIN|10|30", "R2|SYS1|40|30" },
@@ -78,9 +83,7 @@ namespace PlmWorkflow.Tests
             Execute("UPDATE ROUTE_STEP SET ZZ_ID = 107 WHERE ZZ_ID = 207; DELETE FROM RT_USR_STP WHERE ZZ_ID = 621");
             try
             {
-                Reset();
-                using (var connection = StandInFixture.Open())
-                    Program.ExecuteWFData(null, connection, connection.ConnectionString);
+                MigrateRoutes();
 
                 Assert.Equal(new[] { "R1", "R2", "R3" }, Rows("SELECT ROUTE_ID FROM MIG_ROUTE"));
                 Assert.Empty(Rows("SELECT ROUTE_ID FROM MIG_RT_USR_STP"));
